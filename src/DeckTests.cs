@@ -152,7 +152,7 @@ internal static class DeckTests
         return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
     }
 
-    static void Check(bool value, string name, ref List<string> results)
+    internal static void Check(bool value, string name, ref List<string> results)
     {
         if (!value) throw new Exception("FAIL: " + name);
         results.Add("PASS: " + name);

@@ -1,6 +1,6 @@
 /*
- * The entry point picks one of three modes: the scripted transfer host, the self-test, or the
- * Avalonia desktop window with a dark Fluent theme.
+ * The entry point picks one of four modes: the scripted transfer host, the self-test, the scripted
+ * peer client, or the Avalonia desktop window with a dark Fluent theme.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -21,6 +21,7 @@ internal static class Program
         // self-test does not.
         if (args.Contains("--serve-test")) return HostTest.Run(args).GetAwaiter().GetResult();
         if (args.Contains("--self-test")) return DeckTests.Run(args).GetAwaiter().GetResult();
+        if (args.Contains("--peer-test")) return PeerClientTest.Run(args).GetAwaiter().GetResult();
         Build().StartWithClassicDesktopLifetime(args);
         return 0;
     }

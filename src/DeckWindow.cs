@@ -544,10 +544,15 @@ internal sealed class DeckWindow : Window
     }
 
     /// <summary>
-    /// Hands progress text to the UI thread. It is used for both server status events and client
-    /// transfers, which may come from background threads.
+    /// Shows progress text. It is used for both server status events and client transfers, which
+    /// may come from background threads and are handed to the UI thread; on the UI thread the text
+    /// is set at once, so a queued progress line cannot overwrite the status set after a download.
     /// </summary>
-    private void Progress(string value) => Avalonia.Threading.Dispatcher.UIThread.Post(() => status.Text = value);
+    private void Progress(string value)
+    {
+        if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) status.Text = value;
+        else Avalonia.Threading.Dispatcher.UIThread.Post(() => status.Text = value);
+    }
 
     /// <summary>
     /// Downloads the selected items one after another, with duplicates removed by Id. Cancelling

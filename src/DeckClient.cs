@@ -126,7 +126,8 @@ public sealed class DeckClient : IDisposable
                     while ((read = await input.ReadAsync(buffer, token)) > 0)
                     {
                         await output.WriteAsync(buffer.AsMemory(0, read), token);
-                        if (100 * (finished + output.Length) / total is var percent && percent != shown) progress?.Invoke($"{item.Name} · {shown = percent} %");
+                        long percent = 100 * (finished + output.Length) / total;
+                        if (percent != shown) progress?.Invoke($"{item.Name} · {shown = percent} %");
                     }
                 }
             }
@@ -144,8 +145,7 @@ public sealed class DeckClient : IDisposable
     {
         bool folder = Directory.Exists(path);
         var file = new FileInfo(path);
-        var (root, manifest) = folder
-            ? FolderRules.Scan(path) is var share ? (share.Root, share.Manifest) : default
+        var (root, manifest) = folder ? (path, FolderRules.Scan(path).Manifest)
             : (file.DirectoryName!, new FolderManifest(file.Name, [], [FolderRules.Describe(file, file.Name)]));
         var upload = (await Read<JsonElement>(Message(HttpMethod.Post, "upload?folder=" + (folder ? "true" : "false"), Body(manifest)), token)).GetProperty("Id").GetString();
         long total = Math.Max(1, manifest.Files.Sum(f => f.Size)), finished = 0;

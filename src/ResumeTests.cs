@@ -22,12 +22,8 @@ internal static class ResumeTests
         File.WriteAllBytes(Path.Combine(shares, "Abbruch.bin"), bytes);
         File.WriteAllBytes(Path.Combine(shares, "Pause.bin"), bytes);
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
         await using var server = new TransferServer(Path.Combine(folder, "server"), Path.Combine(folder, "server-received"));
-        await server.Start(port, false, 0);
+        await server.Start(FreePort(), false, 0);
         server.Add(Path.Combine(shares, "Abbruch.bin"));
         server.Add(Path.Combine(shares, "Pause.bin"));
         long lastOffset = -1;
@@ -56,5 +52,15 @@ internal static class ResumeTests
         path = await client.Download(paused);
         DeckTests.Check(cancelled && lastOffset > 0 && File.ReadAllBytes(path).SequenceEqual(bytes),
             "Paused download resumes at the saved offset byte-identically", ref results);
+    }
+
+    /// <summary>A TCP port on loopback that nothing listens on right now.</summary>
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 }

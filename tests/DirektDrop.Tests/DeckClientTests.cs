@@ -32,13 +32,13 @@ public class DeckClientTests
     public async Task DiscoverFindsAServerOnLoopbackAndNothingOnAClosedPort()
     {
         Environment.SetEnvironmentVariable("DIREKTDROP_BROADCAST", "127.0.0.1");
-        int port = TestFolders.FreePort(), discoveryPort = TestFolders.FreePort();
+        int port = ResumeTests.FreePort(), discoveryPort = ResumeTests.FreePort();
         await using var server = new TransferServer(TestFolders.Create(), TestFolders.Create());
         await server.Start(port, true, discoveryPort);
 
         var found = Assert.Single(await DeckClient.Discover(discoveryPort, "127.0.0.1"));
         Assert.Equal((server.ServerId, port, "127.0.0.1"), (found.Id, found.Port, found.Host));
-        Assert.Empty(await DeckClient.Discover(TestFolders.FreePort(), null));
+        Assert.Empty(await DeckClient.Discover(ResumeTests.FreePort(), null));
     }
 
     [Fact]

@@ -16,9 +16,9 @@ public class DeckWindowTests
     public async Task WindowStartsItsServerAndDrawsTheQrCode()
     {
         var root = TestFolders.Create();
-        int port = TestFolders.FreePort();
+        int port = ResumeTests.FreePort();
         Program.Arguments = ["--data", Path.Combine(root, "data"), "--receive-dir", Path.Combine(root, "received"),
-            "--port", port.ToString(), "--discovery-port", TestFolders.FreePort().ToString()];
+            "--port", port.ToString(), "--discovery-port", ResumeTests.FreePort().ToString()];
         var window = new DeckWindow();
         window.Show();
         Image? qr = null;

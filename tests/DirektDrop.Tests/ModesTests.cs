@@ -19,8 +19,8 @@ public class ModesTests
         var files = Path.Combine(root, "files.json");
         File.WriteAllText(files, JsonSerializer.Serialize(new[] { share }));
         string pair = Path.Combine(root, "pair.txt"), receive = Path.Combine(root, "host-received"), ranges = Path.Combine(root, "ranges.txt");
-        var host = Task.Run(() => Program.Main(["--serve-test", pair, "--files", files, "--port", TestFolders.FreePort().ToString(),
-            "--discovery-port", TestFolders.FreePort().ToString(), "--range-log", ranges, "--data", Path.Combine(root, "host"), "--receive-dir", receive]));
+        var host = Task.Run(() => Program.Main(["--serve-test", pair, "--files", files, "--port", ResumeTests.FreePort().ToString(),
+            "--discovery-port", ResumeTests.FreePort().ToString(), "--range-log", ranges, "--data", Path.Combine(root, "host"), "--receive-dir", receive]));
         for (int wait = 0; wait < 200 && !(File.Exists(pair) && new FileInfo(pair).Length > 0); wait++) await Task.Delay(50);
 
         Assert.Equal(0, Program.Main(["--self-test", "--test-root", Path.Combine(root, "self"), "--link", pair]));

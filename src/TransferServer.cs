@@ -275,7 +275,7 @@ public sealed class TransferServer : IAsyncDisposable
 
     private async Task ReceiveFile(HttpListenerRequest request, string upload, string fileId)
     {
-        var target = uploads.TryGetValue(upload, out var staged) ? staged : throw Refuse(HttpStatusCode.NotFound, "Übertragung nicht gefunden.");
+        var target = Staged(upload);
         var file = target.Manifest.Files.FirstOrDefault(f => f.Id == fileId) ?? throw Refuse(HttpStatusCode.NotFound, "Datei gehört nicht zur Übertragung.");
         var path = Path.Combine(target.Staging, file.Path);
         await using (var output = File.Create(path)) await request.InputStream.CopyToAsync(output);
@@ -285,7 +285,7 @@ public sealed class TransferServer : IAsyncDisposable
     /// <summary>Checks that every file arrived at its size, then moves the upload into the receive folder.</summary>
     private string CompleteUpload(string upload)
     {
-        var target = uploads.TryGetValue(upload, out var staged) ? staged : throw Refuse(HttpStatusCode.NotFound, "Übertragung nicht gefunden.");
+        var target = Staged(upload);
         foreach (var file in target.Manifest.Files)
             if (new FileInfo(Path.Combine(target.Staging, file.Path)) is not { Exists: true } info || info.Length != file.Size)
                 throw Refuse(HttpStatusCode.Conflict, "Unvollständig empfangen: " + file.Path);
@@ -294,6 +294,10 @@ public sealed class TransferServer : IAsyncDisposable
         Status?.Invoke("Empfangen: " + name);
         return name;
     }
+
+    /// <summary>The staged upload of that Id; an unknown Id answers 404.</summary>
+    private Upload Staged(string upload) =>
+        uploads.TryGetValue(upload, out var staged) ? staged : throw Refuse(HttpStatusCode.NotFound, "Übertragung nicht gefunden.");
 
     private static async Task<T> Read<T>(HttpListenerRequest request) =>
         await JsonSerializer.DeserializeAsync<T>(request.InputStream) ?? throw new InvalidDataException("Leere Anfrage.");

@@ -43,7 +43,7 @@ internal static class DeckTests
             // The three files are Daten.bin, leer.txt and the Unicode text file; directory entries
             // are compared with forward slashes.
             Check(share.Manifest.Directories.Contains("Unterordner/Leer") && share.Manifest.Files.Length == 3,
-                "Linux folder scan preserves nested and empty directories", ref results);
+                "Linux folder scan preserves nested and empty directories", results);
             var linkPath = Path.Combine(fixture, "Verknuepfung");
             // The link is added after the first scan, so the manifest above excludes it; the
             // finally block removes it so the staging and send steps see the plain fixture.
@@ -52,7 +52,7 @@ internal static class DeckTests
             try { FolderRules.Scan(fixture); }
             catch (IOException) { symlinkRejected = true; }
             finally { File.Delete(linkPath); }
-            Check(symlinkRejected, "Symbolic links rejected explicitly rather than followed", ref results);
+            Check(symlinkRejected, "Symbolic links rejected explicitly rather than followed", results);
 
             // Returns true only when an exception of type E or a subtype is raised; any other
             // exception escapes to the outer catch and fails the run.
@@ -60,24 +60,24 @@ internal static class DeckTests
             { try { a(); return false; } catch (E) { return true; } }
             Check(Throws<InvalidDataException>(() => FolderRules.Validate(
                     new FolderManifest("Root", [], [new FolderFile(new string('a', 32), "../outside", 1, 0)]))),
-                "Relative path traversal rejected", ref results);
+                "Relative path traversal rejected", results);
             // The two names differ only in letter case.
             Check(Throws<InvalidDataException>(() => FolderRules.Validate(
                     new FolderManifest("Root", [], [new FolderFile(new string('a', 32), "Name.txt", 1, 0),
                                                     new FolderFile(new string('b', 32), "name.txt", 1, 0)]))),
-                "Windows case collisions rejected without silently renaming files", ref results);
+                "Windows case collisions rejected without silently renaming files", results);
             // The directory list is empty, so the parent "missing" is never declared.
             Check(Throws<InvalidDataException>(() => FolderRules.Validate(
                     new FolderManifest("Root", [], [new FolderFile(new string('a', 32), "missing/file", 1, 0)]))),
-                "Missing parent directories rejected", ref results);
+                "Missing parent directories rejected", results);
 
             // Prepare builds the manifest's directory tree inside the staging path returned here.
             var staging = FolderRules.Stage(Path.Combine(root, "local-receive"));
             FolderRules.Prepare(staging, share.Manifest);
-            Check(Directory.Exists(Path.Combine(staging, "Unterordner", "Leer")), "Staging creates empty nested folders", ref results);
+            Check(Directory.Exists(Path.Combine(staging, "Unterordner", "Leer")), "Staging creates empty nested folders", results);
             // Discard gets both the staging path and its parent receive root.
             FolderRules.Discard(staging, Path.Combine(root, "local-receive"));
-            Check(!Directory.Exists(staging), "Canceled staging cleaned safely", ref results);
+            Check(!Directory.Exists(staging), "Canceled staging cleaned safely", results);
             // --- Real bidirectional transfer with an actual Windows instance ---
             var link = Argv(args, "--link");
             if (link is not null)
@@ -86,20 +86,20 @@ internal static class DeckTests
                 using var client = new DeckClient(Path.Combine(root, "client"), Path.Combine(root, "received"));
                 client.ImportLink(File.ReadAllText(link));
                 var items = await client.Catalog();
-                Check(items.Any(i => i.Folder), "Linux app lists Windows folder shares", ref results);
+                Check(items.Any(i => i.Folder), "Linux app lists Windows folder shares", results);
                 // Cannot throw here, because the previous check already proved at least one folder
                 // exists.
                 var folder = items.First(i => i.Folder);
                 var downloaded = await client.Download(folder, null);
                 Check(Directory.Exists(Path.Combine(downloaded, "Unterordner", "Leer")),
-                    "Windows to Linux folder keeps empty subdirectories", ref results);
+                    "Windows to Linux folder keeps empty subdirectories", results);
                 Check(File.ReadAllText(Path.Combine(downloaded, "Unterordner", "Grüße 日本語.txt")) == "Ordner im Originalformat äöü\n",
-                    "Unicode text and folder names survive Windows to Linux", ref results);
+                    "Unicode text and folder names survive Windows to Linux", results);
                 // Idempotent receive: the same root again is not a duplicate.
                 var again = await client.Download(folder, null);
                 // The two returned paths are compared as strings.
                 Check(downloaded == again && Directory.Exists(downloaded),
-                    "Receiving same root twice reuses the completed folder without duplicate", ref results);
+                    "Receiving same root twice reuses the completed folder without duplicate", results);
                 // Keys are relative paths with forward slashes and values are lowercase hex
                 // SHA-256; empty directories have no entry.
                 File.WriteAllText(Path.Combine(root, "received-hashes.json"), JsonSerializer.Serialize(
@@ -110,17 +110,17 @@ internal static class DeckTests
                 // Send a folder back.
                 await client.Send(fixture);
                 // Passes only because Send returned without throwing.
-                Check(true, "Linux app uploads a complete folder to Windows", ref results);
+                Check(true, "Linux app uploads a complete folder to Windows", results);
                 // Preserve completely empty roots instead of rejecting them.
                 var emptyRoot = Path.Combine(root, "Komplett leer");
                 Directory.CreateDirectory(emptyRoot);
                 await client.Send(emptyRoot);
-                Check(true, "Completely empty root folder uploads successfully", ref results);
+                Check(true, "Completely empty root folder uploads successfully", results);
 
                 var note = client.Notes.Save(null, "Steam-Deck-Test", "Notiz vom Steam Deck äöü");
                 await client.SyncNotes();
                 // Looks up the saved note by Id after the sync.
-                Check(client.Notes.All().Any(n => n.Id == note.Id), "Linux notes synchronize without losing local content", ref results);
+                Check(client.Notes.All().Any(n => n.Id == note.Id), "Linux notes synchronize without losing local content", results);
                 File.WriteAllText(Path.Combine(root, "sent-hashes.json"), JsonSerializer.Serialize(
                     Directory.GetFiles(fixture, "*", SearchOption.AllDirectories).ToDictionary(
                         p => Path.GetRelativePath(fixture, p).Replace('\\', '/'),
@@ -152,7 +152,7 @@ internal static class DeckTests
         return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
     }
 
-    internal static void Check(bool value, string name, ref List<string> results)
+    internal static void Check(bool value, string name, List<string> results)
     {
         if (!value) throw new Exception("FAIL: " + name);
         results.Add("PASS: " + name);

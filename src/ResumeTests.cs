@@ -37,10 +37,10 @@ internal static class ResumeTests
         bool failed = false;
         try { await client.Download(broken); }
         catch (Exception error) when (error is IOException or HttpRequestException) { failed = true; }
-        DeckTests.Check(failed, "Download cut off by a broken connection fails", ref results);
+        DeckTests.Check(failed, "Download cut off by a broken connection fails", results);
         var path = await client.Download(broken);
         DeckTests.Check(lastOffset > 0 && File.ReadAllBytes(path).SequenceEqual(bytes),
-            "Download after a broken connection resumes at the saved offset byte-identically", ref results);
+            "Download after a broken connection resumes at the saved offset byte-identically", results);
 
         server.TestDelayMilliseconds = 20;
         var paused = items.Single(i => i.Name == "Pause.bin");
@@ -51,7 +51,7 @@ internal static class ResumeTests
         server.TestDelayMilliseconds = 0;
         path = await client.Download(paused);
         DeckTests.Check(cancelled && lastOffset > 0 && File.ReadAllBytes(path).SequenceEqual(bytes),
-            "Paused download resumes at the saved offset byte-identically", ref results);
+            "Paused download resumes at the saved offset byte-identically", results);
     }
 
     /// <summary>A TCP port on loopback that nothing listens on right now.</summary>

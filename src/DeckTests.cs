@@ -128,7 +128,7 @@ internal static class DeckTests
             }
 
             var report = Argv(args, "--report") ?? Path.Combine(root, "results.txt");
-            File.WriteAllLines(report, [.. results]);
+            File.WriteAllLines(report, results);
             Console.WriteLine(string.Join(Environment.NewLine, results));
             return 0;
         }
@@ -137,7 +137,7 @@ internal static class DeckTests
             // The exception text follows the PASS lines, so the report shows how far the run got.
             results.Add(ex.ToString());
             var report = Argv(args, "--report") ?? Path.Combine(root, "results.txt");
-            File.WriteAllLines(report, [.. results]);
+            File.WriteAllLines(report, results);
             Console.Error.WriteLine(ex);
             return 1;
         }

@@ -616,16 +616,14 @@ internal sealed class DeckWindow : Window
         {
             RenderNotes();
             if (client.Connection is null) return;
-            List<RemoteItem> items;
-            try { items = await client.Catalog(); current = items; }
+            try { current = await client.Catalog(); }
             catch
             {
                 // A timer refresh rethrows here, and the outer catch then drops the error without
                 // changing the status line.
                 if (!manualRefresh) throw;
                 await client.Reconnect();
-                items = await client.Catalog();
-                current = items;
+                current = await client.Catalog();
             }
             // The window may have closed while the catalog was loading.
             if (closing) return;

@@ -217,12 +217,12 @@ internal sealed class DeckWindow : Window
         DockPanel.SetDock(controls, Dock.Top);
         tab.Children.Add(controls);
 
-        var all = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
-        all.Children.Add(computers);
-        all.Children.Add(AsyncButton("Geräte suchen", Find));
-        all.Children.Add(AsyncButton("Verbinden", Pair));
-        all.Children.Add(AsyncButton("Aktualisieren", () => Refresh(true)));
-        controls.Children.Add(all);
+        var devices = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
+        devices.Children.Add(computers);
+        devices.Children.Add(AsyncButton("Geräte suchen", Find));
+        devices.Children.Add(AsyncButton("Verbinden", Pair));
+        devices.Children.Add(AsyncButton("Aktualisieren", () => Refresh(true)));
+        controls.Children.Add(devices);
         var advanced = new Expander { Header = "Geräteadresse oder Verbindungslink verwenden" };
         var advancedBody = new StackPanel { Spacing = 8 };
         advancedBody.Children.Add(manual);

@@ -18,7 +18,7 @@ static class HostTest
             // setting falls back to its default.
             return i < 0 || i + 1 >= args.Length ? null : args[i + 1];
         }
-        string stop = Arg("--serve-test")!;
+        string codeFile = Arg("--serve-test")!;
         try
         {
             await using var server = new TransferServer(Arg("--data"), Arg("--receive-dir"));
@@ -36,14 +36,14 @@ static class HostTest
             if (Arg("--files") is { } manifest)
                 foreach (string path in JsonSerializer.Deserialize<string[]>(File.ReadAllText(manifest))!)
                     if (Directory.Exists(path)) server.AddFolder(path); else server.Add(path);
-            File.WriteAllText(stop, server.PairCode("127.0.0.1"));
+            File.WriteAllText(codeFile, server.PairCode("127.0.0.1"));
             DateTime end = DateTime.UtcNow.AddMinutes(15);
-            while (!File.Exists(stop + ".stop") && DateTime.UtcNow < end) await Task.Delay(100);
+            while (!File.Exists(codeFile + ".stop") && DateTime.UtcNow < end) await Task.Delay(100);
             return 0;
         }
         catch (Exception exception)
         {
-            File.WriteAllText(stop + ".error", exception.ToString());
+            File.WriteAllText(codeFile + ".error", exception.ToString());
             return 1;
         }
     }
